@@ -1,18 +1,11 @@
 using System;
 using System.Xml;
-using evvaFen.Utils;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using evvaFen.Properties;
-using ChpCASL=evvaFen.CaslImpl;
-using evvaFen.Dependencies;
+using ChpCASL=evvaFen.ChpCASL;
 
 namespace evvaFen
 {
-    public interface IhpCaslDiagnostics : IDisposable
-    {
-        enReturnCode Get(out XmlDocument xDoc);
-        enReturnCode Set(XmlDocument xDocIn);
-    }
 #region CASL Diagnostics API Implementation
 //------------------------------------
 // IMPLEMENTATION Diagnostics

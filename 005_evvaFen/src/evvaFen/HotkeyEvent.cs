@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Management;
-using evvaFen.Utils;
 
 namespace evvaFen
 {
