@@ -859,6 +859,14 @@ namespace BatteryTest
                 return 1;
             }
 
+            return RunTest(p, BatteryXmlData, BatteryData, BatteryInfo, TestStared, SystemID);
+        }
+
+        /// <summary>
+        /// The test itself, run once the support libraries have passed their signature check.
+        /// </summary>
+        static int RunTest(Program p, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStared, string SystemID)
+        {
             bool ACPowerOn = p.GetACPowerStatus();
             p.DebugPrint("AC Power            : " + ACPowerOn);
 

@@ -65,7 +65,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
         return eRetVal;
     }
 
-    private enReturnCode GetBatteryChargeControl(out byte[] byBatteryChargeControl)
+    internal enReturnCode GetBatteryChargeControl(out byte[] byBatteryChargeControl)
     {
         enReturnCode eRetVal = enReturnCode.e_OK;
         eRetVal = CCaslUtil.ReadBIOS(enBIOSCommands.Read, enReadCmdType.BatteryChargeControl, enSizeOut.eSIZE_4, out byBatteryChargeControl);
@@ -153,7 +153,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
         return eRetVal;
     }
 
-    private enReturnCode SetBatteryChargeControl(byte[] bySetBatteryChargeControl)
+    internal enReturnCode SetBatteryChargeControl(byte[] bySetBatteryChargeControl)
     {
         enReturnCode eRetVal = enReturnCode.e_OK;
 

@@ -156,7 +156,7 @@ namespace evvaFen
         {
             get
             {
-                return (Constants.EmulationFolder + "PMCCalibrationData.XML");
+                return (Constants.CASLConstants.EmulationFolder + "PMCCalibrationData.XML");
             }
         }
 
@@ -164,7 +164,7 @@ namespace evvaFen
         {
             get
             {
-                return (Constants.EmulationFolder + "PMCCapabilities.XML");
+                return (Constants.CASLConstants.EmulationFolder + "PMCCapabilities.XML");
             }
         }
 
@@ -172,7 +172,7 @@ namespace evvaFen
         {
             get
             {
-                return (Constants.EmulationFolder + "PMCData.XML");
+                return (Constants.CASLConstants.EmulationFolder + "PMCData.XML");
             }
         }
 
@@ -472,7 +472,7 @@ namespace evvaFen
                 uint nHours = CCaslUtil.ConvertFromBCD(byPMCData[2]);
                 uint nMonths = CCaslUtil.ConvertFromBCD(byPMCData[5]);
                 uint nDays = CCaslUtil.ConvertFromBCD(byPMCData[6]);
-                uint nYears = (CCaslUtil.ConvertFromBCD(byPMCData[7]) + (CCaslUtil.ConvertFromBCD(byPMCData[8]) * 100));
+                uint nYears = (uint)(CCaslUtil.ConvertFromBCD(byPMCData[7]) + (CCaslUtil.ConvertFromBCD(byPMCData[8]) * 100));
 
                 uint nS0SampleRate = (uint)(byPMCData[12] & 0x03);
                 // The 3-bit measurement type straddles two bytes: bit 7 of byte 13 is bit 0, and

@@ -32,8 +32,10 @@ namespace evvaFen
     {
         AmbientLightSensorState = 3,
         WirelessState = 5,
+        BatteryInfo = 7,
         FeaturesReporting = 11,
         WirelessDeviceIDs = 12,
+        SmartAdapterStatus = 15,
         WarrantyStartDate = 16,
         GetDebugTabConfiguration = 24,
         GetWirelessDeviceInfo = 27,
