@@ -149,9 +149,9 @@ namespace BatteryTest
                 }
                 if (arg.ToLower().StartsWith("-test="))
                 {
-                    // The path is lower-cased before it is loaded. The argument is handled when it
-                    // is met, so a -debug given later does not trace its loading.
-                    TestInputFile = arg.ToLower().Substring(6, arg.Length - 6);
+                    // The argument is handled when it is met, so a -debug given later does not
+                    // trace its loading.
+                    TestInputFile = arg.Substring(6, arg.Length - 6);
                     ParseTestInputFile();
                 }
             }
@@ -298,11 +298,18 @@ namespace BatteryTest
                 return TestACStatus;
             }
 
-            // Only an explicit Offline counts as no AC, so an Unknown line status is treated as
-            // powered.
-            if (PowerLineStatus.Offline == SystemInformation.PowerStatus.PowerLineStatus)
+            // Only an explicit Offline counts as no AC, so an Unknown line status, or none to be
+            // had (Mono does not implement it), is treated as powered.
+            try
             {
-                return false;
+                if (PowerLineStatus.Offline == SystemInformation.PowerStatus.PowerLineStatus)
+                {
+                    return false;
+                }
+            }
+            catch (System.Exception e)
+            {
+                DebugPrint("PowerStatus threw an Exception: " + e.Message);
             }
 
             return true;

@@ -53,7 +53,7 @@ namespace evvaFen
 
         /// <summary>
         /// Returns e_INVALID_PARAMETER for a null handler and e_EVENT_ALREADY_REGISTERED for an ID
-        /// already held; the entry is added to the list only when the WMI registration succeeds.
+        /// already held; the entry is added to the list only when the registration succeeds.
         /// </summary>
         public enReturnCode Register(enEventType eEventType, enEventID eEventID, EventArrivedEventHandler onEventHandler)
         {
@@ -77,11 +77,12 @@ namespace evvaFen
             }
             if (eReturnCode == enReturnCode.e_OK)
             {
-                WmiEvent wmiEvent = new WmiEvent();
-                eReturnCode = wmiEvent.Register(eEventType, (int)eEventID, onEventHandler);
+                // Hotkey IDs (305 to 621) are signaled through named wait handles, the others through WMI
+                CaslEvent caslEvent = ((int)eEventID >= 305 && (int)eEventID <= 621) ? (CaslEvent)new HotkeyEvent() : new WmiEvent();
+                eReturnCode = caslEvent.Register(eEventType, (int)eEventID, onEventHandler);
                 if (eReturnCode == enReturnCode.e_OK)
                 {
-                    caslEventList.Add(wmiEvent);
+                    caslEventList.Add(caslEvent);
                 }
             }
             // Every path reaches this release, since no branch returns early; an early return

@@ -362,11 +362,11 @@ namespace evvaFen
 					string myID = "<ID>" + uiIdentity.ToString() + "</ID>";
 
 					string myPath = "";
-					if (sPath != "")
+					if (!String.IsNullOrEmpty(sPath))
 						myPath = "<Path>" + MakeSafe(sPath) + "</Path>";
 
 					string myParameters = "";
-					if (sParameters != "")
+					if (!String.IsNullOrEmpty(sParameters))
 						myParameters = "<Parameters>" + MakeSafe(sParameters) + "</Parameters>";
 
 					string myToast = myTitle + myText + myIconPath + myID + myPath + myParameters;
@@ -412,11 +412,11 @@ namespace evvaFen
 				ProgressPercent = "<Percentage>" + Percentage + "</Percentage>";
 
 				string ProgressLeftIconPath = "";
-				if (LeftIconPath != "")
+				if (!String.IsNullOrEmpty(LeftIconPath))
 					ProgressLeftIconPath = "<LeftIconPath>" + MakeSafe(LeftIconPath) + "</LeftIconPath>";
 
 				string ProgressRightIconPath = "";
-				if (RightIconPath != "")
+				if (!String.IsNullOrEmpty(RightIconPath))
 					ProgressRightIconPath = "<RightIconPath>" + MakeSafe(RightIconPath) + "</RightIconPath>";
 
 				string ProgressBar = "<ProgressBar>" + ProgressPercent + ProgressLeftIconPath + ProgressRightIconPath + "</ProgressBar>";
@@ -453,15 +453,15 @@ namespace evvaFen
 						uiIdentity = (UInt32)randgen.Next();
 
 					string myLeftIconPath = "";
-					if (LeftIconPath != "")
+					if (!String.IsNullOrEmpty(LeftIconPath))
 						myLeftIconPath = "<LeftIconPath>" + MakeSafe(LeftIconPath) + "</LeftIconPath>";
 
 					string myMiddleIconPath = "";
-					if (MiddleIconPath != "")
+					if (!String.IsNullOrEmpty(MiddleIconPath))
 						myMiddleIconPath = "<MiddleIconPath>" + MakeSafe(MiddleIconPath) + "</MiddleIconPath>";
 
 					string myRightIconpath = "";
-					if (RightIconPath != "")
+					if (!String.IsNullOrEmpty(RightIconPath))
 						myRightIconpath = "<RightIconPath>" + MakeSafe(RightIconPath) + "</RightIconPath>";
 
 					string myID = "<ID>" + uiIdentity.ToString() + "</ID>";
