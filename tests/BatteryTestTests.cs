@@ -25,19 +25,6 @@ namespace Tests
         // 3000 of 4000 left (75%), health 4000 of 5000 (76 after scaling), cells at 3900, 100 charging
         static readonly ushort[] Good = { 3000, 3900, 3900, 3900, 0, 100, 12, 5000, 11100, 4000, 1, 0, 30, 11700 };
 
-        static BatteryTestTests()
-        {
-            // the native libraries are found beside the assembly that imports them, which the runner may shadow-copy
-            string sDir = Path.GetDirectoryName(Program.Assembly.Location);
-            foreach (string sFile in new[] { "HpBwcDecode.dll", "HpBLogic.dll", "HpBatteryCdm.dll" })
-            {
-                if (!File.Exists(Path.Combine(sDir, sFile)))
-                {
-                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sFile), Path.Combine(sDir, sFile));
-                }
-            }
-        }
-
         public BatteryTestTests()
         {
             Directory.CreateDirectory(Work);
