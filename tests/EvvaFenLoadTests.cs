@@ -11,7 +11,8 @@ namespace Tests
         [Fact]
         public void UnsignedCaller_LoadsWhereMachinePolicyAllowsIt()
         {
-            Assert.Equal("bios", new DirectoryInfo(Casl.BiosDir).Name);
+            // Casl sets the machine policy AllowUnsignedAssemblies before the library is first touched
+            Assert.True(Directory.Exists(Casl.BiosDir));
             Assert.NotNull(new ChpCaslSystem());
             Assert.NotNull(new ChpCaslPMC());
             Assert.NotNull(new ChpCaslWireless());
