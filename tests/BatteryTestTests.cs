@@ -173,12 +173,11 @@ namespace Tests
         public void CdmMode_ThroughFirmware_LogsFirmwareNoBatteryCode()
         {
             string sLog = Path.Combine(Work, "cdm.log");
-            string sNoBattery = Path.Combine(Casl.BiosDir, "1-7-1.rc");
             File.Delete(sLog);
             Environment.SetEnvironmentVariable("HP_CDM_LOG", sLog);
             Casl.Bios("1-31", null);
             Casl.Bios("1-7-0", BatteryHex("SMP", Good));
-            File.WriteAllText(sNoBattery, "6");
+            Casl.Rc("1-7-1", "6");
             try
             {
                 Assert.Null(Run(2, "-cdm"));
@@ -190,7 +189,7 @@ namespace Tests
             }
             finally
             {
-                File.Delete(sNoBattery);
+                Casl.Rc("1-7-1", null);
                 Environment.SetEnvironmentVariable("HP_CDM_LOG", null);
             }
         }

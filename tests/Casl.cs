@@ -50,14 +50,27 @@ namespace Tests
         /// </summary>
         public static void Bios(string sBlock, string sHex)
         {
-            string sFile = Path.Combine(BiosDir, sBlock + ".hex");
-            if (sHex == null)
+            Lay(sBlock + ".hex", sHex);
+        }
+
+        /// <summary>
+        /// Makes the firmware answer a return code for a block (`.rc`); null removes it.
+        /// </summary>
+        public static void Rc(string sBlock, string sCode)
+        {
+            Lay(sBlock + ".rc", sCode);
+        }
+
+        private static void Lay(string sName, string sText)
+        {
+            string sFile = Path.Combine(BiosDir, sName);
+            if (sText == null)
             {
                 File.Delete(sFile);
             }
             else
             {
-                File.WriteAllText(sFile, sHex);
+                File.WriteAllText(sFile, sText);
             }
         }
 

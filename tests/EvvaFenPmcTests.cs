@@ -31,19 +31,6 @@ namespace Tests
             return xDoc;
         }
 
-        private static void Rc(string sBlock, string sCode)
-        {
-            string sFile = Path.Combine(Casl.BiosDir, sBlock + ".rc");
-            if (sCode == null)
-            {
-                File.Delete(sFile);
-            }
-            else
-            {
-                File.WriteAllText(sFile, sCode);
-            }
-        }
-
         [Fact]
         public void GetPMCCalibrationData_ComputesGainAndOffsetFromTheCounts()
         {
@@ -191,8 +178,8 @@ namespace Tests
         {
             XmlDocument xDoc;
             Casl.Bios("131075-2", null);
-            Rc("1-35", "0x36");
-            Rc("1-16", "0x37");
+            Casl.Rc("1-35", "0x36");
+            Casl.Rc("1-16", "0x37");
             try
             {
                 Assert.Equal(enReturnCode.rcBusy, new ChpCaslPMC().GetPMCCalibrationData(out xDoc));
@@ -201,7 +188,7 @@ namespace Tests
                 // the warranty read's code is Get's result; a later read that fails only drops its element
                 Assert.Equal(enReturnCode.rcRetry, new ChpCaslDiagnostics().Get(out xDoc));
                 Assert.Null(xDoc);
-                Rc("1-16", null);
+                Casl.Rc("1-16", null);
                 Casl.Bios("1-16", "20 24 05 17 00 01");
                 Casl.Bios("1-29", null);
                 Assert.Equal(enReturnCode.e_OK, new ChpCaslDiagnostics().Get(out xDoc));
@@ -210,8 +197,8 @@ namespace Tests
             }
             finally
             {
-                Rc("1-35", null);
-                Rc("1-16", null);
+                Casl.Rc("1-35", null);
+                Casl.Rc("1-16", null);
             }
         }
     }
