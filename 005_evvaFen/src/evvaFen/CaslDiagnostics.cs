@@ -341,7 +341,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
                 {
                     if (battId.Length == battState.Length)
                     {
-                        for (int index = 0; index < battId.Length; index++)
+                        for (int index = 0; (index < battId.Length) && (eRetVal == enReturnCode.e_OK); index++)
                         {
                             try
                             {

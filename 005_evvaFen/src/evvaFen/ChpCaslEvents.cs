@@ -63,31 +63,36 @@ namespace evvaFen
             Mutex m = new Mutex(false, m_sGlobalMutex);
             m.WaitOne();
             enReturnCode eReturnCode = enReturnCode.e_OK;
-
-            if (onEventHandler == null)
+            try
             {
-                eReturnCode = enReturnCode.e_INVALID_PARAMETER;
-            }
-            if (eReturnCode == enReturnCode.e_OK)
-            {
-                if (CaslEventGet(eEventID) != null)
+                if (onEventHandler == null)
                 {
-                    eReturnCode = enReturnCode.e_EVENT_ALREADY_REGISTERED;
+                    eReturnCode = enReturnCode.e_INVALID_PARAMETER;
                 }
-            }
-            if (eReturnCode == enReturnCode.e_OK)
-            {
-                // Hotkey IDs (305 to 621) are signaled through named wait handles, the others through WMI
-                CaslEvent caslEvent = ((int)eEventID >= 305 && (int)eEventID <= 621) ? (CaslEvent)new HotkeyEvent() : new WmiEvent();
-                eReturnCode = caslEvent.Register(eEventType, (int)eEventID, onEventHandler);
                 if (eReturnCode == enReturnCode.e_OK)
                 {
-                    caslEventList.Add(caslEvent);
+                    if (CaslEventGet(eEventID) != null)
+                    {
+                        eReturnCode = enReturnCode.e_EVENT_ALREADY_REGISTERED;
+                    }
+                }
+                if (eReturnCode == enReturnCode.e_OK)
+                {
+                    // Hotkey IDs (305 to 621) are signaled through named wait handles, the others through WMI
+                    CaslEvent caslEvent = ((int)eEventID >= 305 && (int)eEventID <= 621) ? (CaslEvent)new HotkeyEvent() : new WmiEvent();
+                    eReturnCode = caslEvent.Register(eEventType, (int)eEventID, onEventHandler);
+                    if (eReturnCode == enReturnCode.e_OK)
+                    {
+                        caslEventList.Add(caslEvent);
+                    }
                 }
             }
-            // Every path reaches this release, since no branch returns early; an early return
-            // added above would leave the mutex held.
-            m.ReleaseMutex();
+            finally
+            {
+                // Every path, an exception included, releases and closes the mutex.
+                m.ReleaseMutex();
+                m.Close();
+            }
             ChpCASL.Log.TraceOutMessage(GetType().ToString(), "Register", "Completed with: " + eReturnCode);
             return eReturnCode;
         }
@@ -102,20 +107,27 @@ namespace evvaFen
             Mutex m = new Mutex(false, m_sGlobalMutex);
             m.WaitOne();
             enReturnCode eReturnCode = enReturnCode.e_OK;
-            CaslEvent caslEvent = CaslEventGet(eEventID);
-            if (caslEvent == null)
+            try
             {
-                eReturnCode = enReturnCode.e_EVENT_NOT_REGISTERED;
+                CaslEvent caslEvent = CaslEventGet(eEventID);
+                if (caslEvent == null)
+                {
+                    eReturnCode = enReturnCode.e_EVENT_NOT_REGISTERED;
+                }
+                if (eReturnCode == enReturnCode.e_OK)
+                {
+                    // The entry leaves the list before its own UnRegister runs, so even if that call
+                    // fails the ID can be registered again.
+                    caslEventList.Remove(caslEvent);
+                    eReturnCode = caslEvent.UnRegister();
+                    caslEvent = null;
+                }
             }
-            if (eReturnCode == enReturnCode.e_OK)
+            finally
             {
-                // The entry leaves the list before its own UnRegister runs, so even if that call
-                // fails the ID can be registered again.
-                caslEventList.Remove(caslEvent);
-                eReturnCode = caslEvent.UnRegister();
-                caslEvent = null;
+                m.ReleaseMutex();
+                m.Close();
             }
-            m.ReleaseMutex();
             ChpCASL.Log.TraceOutMessage(GetType().ToString(), "UnRegister", "Completed with: " + eReturnCode);
             return eReturnCode;
         }

@@ -71,15 +71,14 @@ namespace evvaFen
         }
 
         /// <summary>
-        /// Values go in without escaping, so text holding '&lt;' or '&amp;' makes the later LoadXml
-        /// fail.
+        /// Values are escaped, so text holding '&lt;' or '&amp;' stays text for the later LoadXml.
         /// </summary>
         private void AddCapabilityToString(ref string sCapabilities, string sName, string sValue, string sType)
         {
             sCapabilities = sCapabilities +
                     "<Capability>" +
                     "<Name>" + sName + "</Name>" +
-                    "<Value>" + sValue + "</Value>" +
+                    "<Value>" + System.Security.SecurityElement.Escape(sValue) + "</Value>" +
                     "<Type>" + sType + "</Type>" +
                     "</Capability>";
         }

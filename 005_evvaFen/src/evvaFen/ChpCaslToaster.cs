@@ -62,6 +62,7 @@ namespace evvaFen
 					if (myReg != null)
 					{
 						Object myVal = myReg.GetValue(@"ToasterState");
+						myReg.Close();
 						if (myVal != null)
 						{
 							// The value is cast straight to int, so it must be a DWORD; any other
@@ -288,6 +289,7 @@ namespace evvaFen
 					CaslNotificationProc.StartInfo.FileName = CaslNotificationPath;
 					CaslNotificationProc.StartInfo.Arguments = sParameter;
 					CaslNotificationProc.Start();
+					CaslNotificationProc.Dispose();
 				}
 #pragma warning disable RECS0022 // A catch clause that catches System.Exception and has an empty body
 				catch
@@ -382,6 +384,7 @@ namespace evvaFen
 						CaslNotificationProc.StartInfo.FileName = CaslNotificationPath;
 						CaslNotificationProc.StartInfo.Arguments = XmlCommand;
 						CaslNotificationProc.Start();
+						CaslNotificationProc.Dispose();
 					}
 #pragma warning disable RECS0022 // A catch clause that catches System.Exception and has an empty body
 					catch

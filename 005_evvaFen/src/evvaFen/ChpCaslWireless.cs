@@ -1007,7 +1007,7 @@ namespace evvaFen
             if( enRet == enReturnCode.e_OK )
             {
                 CXmlTools rValidate = new CXmlTools();
-                rValidate.Validate( xdocDeviceInfo.InnerXml, Resources.evvaFen );
+                enRet = rValidate.Validate( xdocDeviceInfo.InnerXml, Resources.evvaFen );
             }
 
             ChpCASL.Log.TraceOutMessage( this.GetType().ToString(), "GetDeviceInfo", "Completed with: " + enRet.ToString() );

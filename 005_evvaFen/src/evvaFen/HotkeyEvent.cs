@@ -18,7 +18,7 @@ namespace evvaFen
 
         // Each event type (ID) gets a thread
         private Thread hotkeyThread = null;
-        private bool stopHotkeyThread = false;
+        private volatile bool stopHotkeyThread = false;
 
         // The eventing callback
         private EventArrivedEventHandler eventHandler = null;
@@ -49,9 +49,13 @@ namespace evvaFen
                     // The handle must be reset or once triggered it will remain set forever
                     hotkeyWaitHandle.Reset();
                     //
-                    // Wait forever for a global event to be triggered!
+                    // Wait forever for a global event to be triggered, unless a stop request
+                    // came before the Reset and so lost its signal!
                     //
-                    hotkeyWaitHandle.WaitOne();
+                    if (!stopHotkeyThread)
+                    {
+                        hotkeyWaitHandle.WaitOne();
+                    }
 
                     // Check if thread woken and we need to terminate
                     if (!stopHotkeyThread)
@@ -136,8 +140,6 @@ namespace evvaFen
                 // Wake the thread with instruction to terminate
                 stopHotkeyThread = true;
                 hotkeyWaitHandle.Set();
-                hotkeyWaitHandle.Close();
-                hotkeyWaitHandle = null;
             }
 
             // Wait for manager thread to terminate
@@ -145,6 +147,13 @@ namespace evvaFen
             {
                 hotkeyThread.Join();
                 hotkeyThread = null;
+            }
+
+            // The handle is closed only once the thread no longer uses it
+            if (hotkeyWaitHandle != null)
+            {
+                hotkeyWaitHandle.Close();
+                hotkeyWaitHandle = null;
             }
         }
 
