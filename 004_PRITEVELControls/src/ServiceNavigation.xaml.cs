@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -11,7 +12,8 @@ namespace PRITEVEL.Controls
     /// </summary>
     public partial class ServiceNavigation : UserControl
     {
-        string comparePassword = "ecivres";
+        // The host's appSettings value ServicePasscode replaces the built-in pass code.
+        string comparePassword = ConfigurationManager.AppSettings["ServicePasscode"] ?? "ecivres";
         string userPassword = "";
 
         public ServiceNavigation()
