@@ -91,7 +91,7 @@ namespace Tests
             object p = Activator.CreateInstance(Program, true);
             Program.GetMethod("ParseCommandLineOptions", Any).Invoke(p, new object[] { asArgs });
             object sSystemID = Program.GetMethod("GetSystemID", Any).Invoke(p, null);
-            object iExit = Program.GetMethod("RunTest", Any).Invoke(null, new object[] { p, new XmlDocument[2],
+            object iExit = Program.GetMethod("RunTest", Any).Invoke(null, new object[] { p, asArgs, new XmlDocument[2],
                 Array.CreateInstance(Program.GetNestedType("BatteryData", Any), 2), Array.CreateInstance(Program.GetNestedType("BatteryInfo", Any), 2), DateTime.Now, sSystemID });
             Assert.Equal(0, iExit);
             if (!File.Exists(Report))
@@ -123,6 +123,10 @@ namespace Tests
                 Assert.Equal(new[] { "5000", "4000", "3000", "SN-SMP", "SMP", "CT-SMP" }, new[] { 1, 2, 3, 15, 16, 17 }.Select(i => V(xDoc, 0, "p", i)));
                 // warranty and calibration from the table; charge control as the input file says; charge test, health 76
                 Assert.Equal(new[] { "24", "1", "False", "True", "76", "False", "True" }, new[] { 2, 3, 6, 10, 11, 13, 16 }.Select(i => V(xDoc, 0, "v", i)));
+
+                // a worn-out pack with no full-charge capacity: reported with low health, not charge tested
+                xDoc = Run(1, InputFile(false, BatteryXml("SMP", With(9, 0))));
+                Assert.Equal(new[] { "2", "False", "0", "False" }, new[] { V(xDoc, 0, "r", 6), V(xDoc, 0, "v", 10), V(xDoc, 0, "v", 11), V(xDoc, 0, "v", 14) });
             }
             finally
             {
@@ -216,11 +220,14 @@ namespace Tests
         {
             Machine(1);
             File.Delete(Report);
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "BatteryTest.exe -debug");
+            string sLog = Path.Combine(Work, "refused.log");
+            File.Delete(sLog);
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "BatteryTest.exe -debug -cdm");
             psi.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["HP_CDM_LOG"] = sLog;
             using (Process proc = Process.Start(psi))
             {
                 string sOut = proc.StandardOutput.ReadToEnd();
@@ -228,6 +235,8 @@ namespace Tests
                 Assert.Equal(1, proc.ExitCode);
                 Assert.EndsWith("One or more support DLL is not signed.", sOut.Trim());
             }
+            // the unsigned CDM library was never called
+            Assert.False(File.Exists(sLog));
             Assert.False(File.Exists(Report));
         }
     }

@@ -119,6 +119,65 @@ namespace BatteryTest
         [DllImport("HpBatteryCdm.dll", SetLastError = false, CharSet = CharSet.Unicode)]
         public static extern void CDM_EndTest(int Status);
 
+        [StructLayout(LayoutKind.Sequential)]
+        struct WinTrustFileInfo
+        {
+            public UInt32 StructSize;
+            public IntPtr FilePath;
+            public IntPtr File;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct WinTrustData
+        {
+            public UInt32 StructSize;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SIPClientData;
+            public UInt32 UIChoice;
+            public UInt32 RevocationChecks;
+            public UInt32 UnionChoice;
+            public IntPtr FileInfo;
+            public UInt32 StateAction;
+            public IntPtr StateData;
+            public IntPtr URLReference;
+            public UInt32 ProvFlags;
+            public UInt32 UIContext;
+        }
+
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy
+        static readonly Guid AuthenticodeVerifyAction = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", SetLastError = false)]
+        static extern int WinVerifyTrust(IntPtr Window, [MarshalAs(UnmanagedType.LPStruct)] Guid Action, ref WinTrustData Data);
+
+        /// <summary>
+        /// True when the file's Authenticode signature matches its content and its chain ends in a
+        /// trusted root, without any user interface.
+        /// </summary>
+        static bool FileSignatureIsTrusted(string SignedFile)
+        {
+            WinTrustFileInfo FileInfo = new WinTrustFileInfo();
+            FileInfo.StructSize = (UInt32)Marshal.SizeOf(typeof(WinTrustFileInfo));
+            FileInfo.FilePath = Marshal.StringToHGlobalUni(SignedFile);
+
+            WinTrustData Data = new WinTrustData();
+            Data.StructSize = (UInt32)Marshal.SizeOf(typeof(WinTrustData));
+            Data.UIChoice = 2;    // WTD_UI_NONE
+            Data.UnionChoice = 1; // WTD_CHOICE_FILE
+            Data.FileInfo = Marshal.AllocHGlobal((int)FileInfo.StructSize);
+            try
+            {
+                Marshal.StructureToPtr(FileInfo, Data.FileInfo, false);
+                return WinVerifyTrust(IntPtr.Zero, AuthenticodeVerifyAction, ref Data) == 0;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(Data.FileInfo);
+                Marshal.FreeHGlobal(FileInfo.FilePath);
+            }
+        }
+
         void DebugPrint(string Message)
         {
             if (DebugMode)
@@ -129,15 +188,11 @@ namespace BatteryTest
 
         void ParseCommandLineOptions(string[] args)
         {
-            string SubTestArg = "";
             foreach (string arg in args)
             {
                 if (arg.ToLower().Equals("-cdm"))
                 {
                     CDM_Mode = true;
-                    // The full argument list is passed on here each time -cdm appears. SubTestArg
-                    // is always empty at this point.
-                    CDM_HandleCommandLineOptions(args.Length, args, SubTestArg);
                 }
                 if (arg.ToLower().Equals("-subtest=chargetest"))
                 {
@@ -242,9 +297,10 @@ namespace BatteryTest
                 X509Certificate messageSignerCert = X509Certificate2.CreateFromSignedFile(SignedFile);
                 if (messageSignerCert != null)
                 {
-                    // The signer is accepted when its subject contains this name. A file that
-                    // cannot be read or has no signature counts as unsigned.
-                    if (messageSignerCert.Subject.Contains("MellaDor Company"))
+                    // The signer is accepted when its subject contains this name and the file's
+                    // signature and chain are trusted. A file that cannot be read or has no
+                    // signature counts as unsigned.
+                    if (messageSignerCert.Subject.Contains("MellaDor Company") && FileSignatureIsTrusted(SignedFile))
                     {
                         DebugPrint("File " + SignedFile + " is signed by HP!");
                         return true;
@@ -866,14 +922,20 @@ namespace BatteryTest
                 return 1;
             }
 
-            return RunTest(p, BatteryXmlData, BatteryData, BatteryInfo, TestStared, SystemID);
+            return RunTest(p, args, BatteryXmlData, BatteryData, BatteryInfo, TestStared, SystemID);
         }
 
         /// <summary>
         /// The test itself, run once the support libraries have passed their signature check.
         /// </summary>
-        static int RunTest(Program p, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStared, string SystemID)
+        static int RunTest(Program p, string[] args, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStared, string SystemID)
         {
+            if (p.CDM_Mode)
+            {
+                // The CDM library gets the full argument list only now that its signature has been checked.
+                CDM_HandleCommandLineOptions(args.Length, args, "");
+            }
+
             bool ACPowerOn = p.GetACPowerStatus();
             p.DebugPrint("AC Power            : " + ACPowerOn);
 
@@ -976,11 +1038,20 @@ namespace BatteryTest
                 do
                 {
                     RetryTest = false;
+                    // A present battery's result is cleared before each read, so a read error of
+                    // this pass stays its result and no functional test runs on older data.
+                    for (i = 0; i < p.SystemBatterySupport; i++)
+                    {
+                        if (BatteryData[i].Present)
+                        {
+                            BatteryData[i].TestResult = 0;
+                        }
+                    }
                     p.GetBatteryTestData(BatteryCount, BatteryXmlData, BatteryData, BatteryInfo);
 
                     for (i = 0; i < p.SystemBatterySupport; i++)
                     {
-                        if (BatteryData[i].Present)
+                        if (BatteryData[i].Present && (BatteryData[i].TestResult == 0))
                         {
                             BatteryData[i].WarrantyLength = SysDiagsBatteryGetWarrantyLength(BatteryData[i].Manufacturer, SystemID);
                             BatteryData[i].CalibrationType = SysDiagsBatteryGetCalibrationType(BatteryData[i].Manufacturer, SystemID);
@@ -1016,11 +1087,12 @@ namespace BatteryTest
                             // The charge test is only requested with AC power, a usable charge
                             // path, a safe temperature, no full-charge bit and less than 90%
                             // charge. For example, 4500 remaining of 5000 gives 90, which does not
-                            // qualify. A FullChargeCapacity of 0 throws here.
+                            // qualify. A FullChargeCapacity of 0 is not charge tested.
                             if ((ACPowerOn == true) &&
                                 (BatteryData[i].MultiBatteryCharge == true) &&
                                 (BatteryData[i].ChargeTempOk == true) &&
                                 (BatteryData[i].FullChargeStatus == false) &&
+                                (BatteryInfo[i].FullChargeCapacity != 0) &&
                                 (((BatteryData[i].RemainingCapacity*100)/BatteryInfo[i].FullChargeCapacity) < 90))
                             {
                                 //Full Charge not set
@@ -1041,8 +1113,9 @@ namespace BatteryTest
 
                             BatteryData[i].FullCharge = false;
                             // Full means above 99% by integer division, so only a remaining
-                            // capacity of at least the full-charge capacity counts as full.
-                            if (((BatteryData[i].RemainingCapacity * 100) / BatteryInfo[i].FullChargeCapacity) > 99)
+                            // capacity of at least the full-charge capacity counts as full, and a
+                            // FullChargeCapacity of 0 never does.
+                            if ((BatteryInfo[i].FullChargeCapacity != 0) && (((BatteryData[i].RemainingCapacity * 100) / BatteryInfo[i].FullChargeCapacity) > 99))
                             {
                                 BatteryData[i].FullCharge = true;
                             }
@@ -1086,9 +1159,9 @@ namespace BatteryTest
                         }
                         else
                         {
-                            // A battery slot without a usable battery also forces a retry, so a
-                            // system reporting two slots with one battery always runs all four
-                            // passes.
+                            // A battery slot without a usable battery, or whose read failed, also
+                            // forces a retry, so a system reporting two slots with one battery
+                            // always runs all four passes.
                             RetryTest = true;
                         }
                     }
