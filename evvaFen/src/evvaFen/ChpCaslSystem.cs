@@ -5,7 +5,7 @@ using System.Xml.Schema;
 using System.IO;
 using evvaFen.Constants;
 using evvaFen.Properties;
-using evvaFen.garvitia;
+using evvaFen.SMBios;
 using System.Reflection;
 using System.Xml.XPath;
 using System.Globalization;
@@ -403,10 +403,10 @@ namespace evvaFen
             ChpCASL.Log.TraceInMessage(GetType().ToString(), "GetCapabilities", "Started");
             enReturnCode eReturnCode = enReturnCode.e_OK;
             xdocCapabilities = null;
-            garviTia smbios = null;
+            CSMBios smbios = null;
             try
             {
-                smbios = new garviTia();
+                smbios = new CSMBios();
             }
             catch (Exception e)
             {
@@ -416,7 +416,7 @@ namespace evvaFen
             if (eReturnCode == enReturnCode.e_OK)
             {
                 string sCapabilities = "<?xml version=\"1.0\" encoding=\"utf-8\"?><GetSystemCapabilitiesOutput xmlns=\"bellavio.casl\">";
-                evvaFen.garvitia.garviTia.BIOSINFO_TYPE_0 hpBIOSInfo_Table0 = new evvaFen.garvitia.garviTia.BIOSINFO_TYPE_0();
+                evvaFen.SMBios.CSMBios.BIOSINFO_TYPE_0 hpBIOSInfo_Table0 = new evvaFen.SMBios.CSMBios.BIOSINFO_TYPE_0();
 
                 smbios.GetBIOSInfo(ref hpBIOSInfo_Table0);
 
@@ -426,7 +426,7 @@ namespace evvaFen
                 string sTabletTemp = (hpBIOSInfo_Table0.uiCharacteristics2 & 0x00080000) == 0 ? "false" : "true";
                 AddCapabilityToString(ref sCapabilities, "Tablet", sTabletTemp, "boolean");
 
-                evvaFen.garvitia.garviTia.SYSTEMINFO_TYPE_1 hpSystemInfo_Table1 = new evvaFen.garvitia.garviTia.SYSTEMINFO_TYPE_1();
+                evvaFen.SMBios.CSMBios.SYSTEMINFO_TYPE_1 hpSystemInfo_Table1 = new evvaFen.SMBios.CSMBios.SYSTEMINFO_TYPE_1();
 
                 smbios.GetSystemInfo(ref hpSystemInfo_Table1);
                 if (hpSystemInfo_Table1.sManufacturer != null) AddCapabilityToString(ref sCapabilities, "Manufacturer", hpSystemInfo_Table1.sManufacturer, "string");
@@ -434,7 +434,7 @@ namespace evvaFen
                 if (hpSystemInfo_Table1.sSKUNumber != null) AddCapabilityToString(ref sCapabilities, "SKUNumber", hpSystemInfo_Table1.sSKUNumber, "string");
                 if (hpSystemInfo_Table1.sFamily != null) AddCapabilityToString(ref sCapabilities, "Family", hpSystemInfo_Table1.sFamily, "string");
 
-                evvaFen.garvitia.garviTia.BASEBOARDINFO_TYPE_2 hpBaseBoardInfo_Table2 = new evvaFen.garvitia.garviTia.BASEBOARDINFO_TYPE_2();
+                evvaFen.SMBios.CSMBios.BASEBOARDINFO_TYPE_2 hpBaseBoardInfo_Table2 = new evvaFen.SMBios.CSMBios.BASEBOARDINFO_TYPE_2();
                 smbios.GetBaseBoardInfo(ref hpBaseBoardInfo_Table2);
                 if (hpBaseBoardInfo_Table2.sProduct != null)
                 {
@@ -455,7 +455,7 @@ namespace evvaFen
                 }
                 if (hpBaseBoardInfo_Table2.sVersion != null) AddCapabilityToString(ref sCapabilities, "KBCVersion", hpBaseBoardInfo_Table2.sVersion, "string");
 
-                evvaFen.garvitia.garviTia.SYSTEMENCLOSUREINFO_TYPE_3 hpSystemEnclosureInfo_Table3 = new evvaFen.garvitia.garviTia.SYSTEMENCLOSUREINFO_TYPE_3();
+                evvaFen.SMBios.CSMBios.SYSTEMENCLOSUREINFO_TYPE_3 hpSystemEnclosureInfo_Table3 = new evvaFen.SMBios.CSMBios.SYSTEMENCLOSUREINFO_TYPE_3();
 
                 smbios.GetSystemEnclosureInfo(ref hpSystemEnclosureInfo_Table3);
 
@@ -513,11 +513,11 @@ namespace evvaFen
                     bQuickLook3 = CCaslUtil.GetBit(byFeaturesReporting[0], 3);
                 }
 
-                garviTia smbios = null;
+                CSMBios smbios = null;
                 enReturnCode eReturnCodeSMBIOS = enReturnCode.e_OK;
                 try
                 {
-                    smbios = new garviTia();
+                    smbios = new CSMBios();
                 }
                 catch (Exception e)
                 {
@@ -526,7 +526,7 @@ namespace evvaFen
                 }
                 if (eReturnCodeSMBIOS == enReturnCode.e_OK)
                 {
-                    evvaFen.garvitia.garviTia.BIOSINFO_TYPE_0 hpBIOSInfo_Table0 = new evvaFen.garvitia.garviTia.BIOSINFO_TYPE_0();
+                    evvaFen.SMBios.CSMBios.BIOSINFO_TYPE_0 hpBIOSInfo_Table0 = new evvaFen.SMBios.CSMBios.BIOSINFO_TYPE_0();
                     smbios.GetBIOSInfo(ref hpBIOSInfo_Table0);
                     bWireless4 = (hpBIOSInfo_Table0.uiCharacteristics2 & 0x00000001) != 0 ? true : false;
                 }
@@ -601,10 +601,10 @@ namespace evvaFen
             ChpCASL.Log.TraceInMessage(GetType().ToString(), "GetSystemID", "Started");
             enReturnCode eReturnCode = enReturnCode.e_OK;
             sSystemID = null;
-            garviTia smbios = null;
+            CSMBios smbios = null;
             try
             {
-                smbios = new garviTia();
+                smbios = new CSMBios();
             }
             catch (Exception e)
             {
@@ -613,7 +613,7 @@ namespace evvaFen
             }
             if (eReturnCode == enReturnCode.e_OK)
             {
-                evvaFen.garvitia.garviTia.BASEBOARDINFO_TYPE_2 hpBaseBoardInfo_Table2 = new evvaFen.garvitia.garviTia.BASEBOARDINFO_TYPE_2();
+                evvaFen.SMBios.CSMBios.BASEBOARDINFO_TYPE_2 hpBaseBoardInfo_Table2 = new evvaFen.SMBios.CSMBios.BASEBOARDINFO_TYPE_2();
                 smbios.GetBaseBoardInfo(ref hpBaseBoardInfo_Table2);
                 sSystemID = hpBaseBoardInfo_Table2.sProduct;
             }

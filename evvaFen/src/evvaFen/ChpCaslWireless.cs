@@ -82,13 +82,13 @@ namespace evvaFen
                     m_bWireless4Supported = false;
 
                     //Create Class Object for calling SMBios Class
-                    evvaFen.garvitia.garviTia rSMBios = null;
+                    evvaFen.SMBios.CSMBios rSMBios = null;
                     enReturnCode rRet = enReturnCode.e_OK;
 
                     // Create the SmBios Object
                     try
                     {
-                        rSMBios = new evvaFen.garvitia.garviTia();
+                        rSMBios = new evvaFen.SMBios.CSMBios();
                     }
                     catch( Exception exe )
                     {
@@ -100,10 +100,10 @@ namespace evvaFen
                     if( rRet == enReturnCode.e_OK )
                     {
                         //Create new object for readonly biosinfo structure
-                        evvaFen.garvitia.garviTia.BIOSINFO_TYPE_0 RO_Type0;
+                        evvaFen.SMBios.CSMBios.BIOSINFO_TYPE_0 RO_Type0;
 
                         // Retrieve the BIOS information
-                        RO_Type0 = new evvaFen.garvitia.garviTia.BIOSINFO_TYPE_0();
+                        RO_Type0 = new evvaFen.SMBios.CSMBios.BIOSINFO_TYPE_0();
                         rSMBios.GetBIOSInfo( ref RO_Type0 );
 
                         // Bit 0 of the BIOS Characteristics2 word selects the 2009 byte layout.

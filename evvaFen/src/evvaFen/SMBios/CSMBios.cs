@@ -2,13 +2,13 @@ using System;
 using System.Management;
 using System.Text;
 
-namespace evvaFen.garvitia
+namespace evvaFen.SMBios
 {
     /// <summary>
     /// Reads the raw SMBIOS table as Windows offers it (WMI root\WMI, MSSMBios_RawSMBiosTables,
     /// SMBiosData) and parses its type 0 to 3 structures.
     /// </summary>
-    public class garviTia
+    public class CSMBios
     {
         public struct BIOSINFO_TYPE_0
         {
@@ -42,7 +42,7 @@ namespace evvaFen.garvitia
         /// <summary>
         /// Throws when no SMBIOS table can be read.
         /// </summary>
-        public garviTia()
+        public CSMBios()
         {
             ManagementObjectSearcher mos = new ManagementObjectSearcher(new ManagementScope(@"\\.\root\WMI"), new ObjectQuery("SELECT * FROM MSSMBios_RawSMBiosTables"));
             foreach (ManagementObject mo in mos.Get())
