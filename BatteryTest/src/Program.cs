@@ -907,7 +907,7 @@ namespace BatteryTest
             BatteryData[] BatteryData = new BatteryData[2];
             BatteryInfo[] BatteryInfo = new BatteryInfo[2];
 
-            DateTime TestStared = DateTime.Now;
+            DateTime TestStarted = DateTime.Now;
 
             p.ParseCommandLineOptions(args);
             // The system ID is read before the libraries are checked, and it is used for the
@@ -922,13 +922,13 @@ namespace BatteryTest
                 return 1;
             }
 
-            return RunTest(p, args, BatteryXmlData, BatteryData, BatteryInfo, TestStared, SystemID);
+            return RunTest(p, args, BatteryXmlData, BatteryData, BatteryInfo, TestStarted, SystemID);
         }
 
         /// <summary>
         /// The test itself, run once the support libraries have passed their signature check.
         /// </summary>
-        static int RunTest(Program p, string[] args, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStared, string SystemID)
+        static int RunTest(Program p, string[] args, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStarted, string SystemID)
         {
             if (p.CDM_Mode)
             {
@@ -1185,12 +1185,12 @@ namespace BatteryTest
                 if (!p.CDM_Mode)
                 {
                     //write to local Xml (text) file
-                    p.GenerateXmlLogFile(BatteryCount, BatteryData, BatteryInfo, TestStared, TestCompleted, ACPowerOn, ACadapterOK);
+                    p.GenerateXmlLogFile(BatteryCount, BatteryData, BatteryInfo, TestStarted, TestCompleted, ACPowerOn, ACadapterOK);
                 }
                 else
                 {
                     //write to local Cdm (text) file
-                    p.GenerateCdmLogFile(BatteryCount, BatteryData, BatteryInfo, TestStared, TestCompleted, ACPowerOn, ACadapterOK);
+                    p.GenerateCdmLogFile(BatteryCount, BatteryData, BatteryInfo, TestStarted, TestCompleted, ACPowerOn, ACadapterOK);
                 }
             }
 

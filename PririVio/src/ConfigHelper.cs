@@ -3,7 +3,7 @@ using Configurator;
 namespace PririVio
 {
 	/// <summary>
-	/// This class facilitates configator's class, which is COM, for use in .net
+	/// This class facilitates the configurator's class, which is COM, for use in .net
 	/// </summary>
 	public class ConfigHelper
 	{

@@ -139,7 +139,7 @@ namespace setup
         {
             try
             {
-                RegistryKey regkey = Registry.LocalMachine.OpenSubKey("Software\\" + set64BitPath() + "MellaDor\\SDPApp");
+                RegistryKey regkey = Registry.LocalMachine.OpenSubKey("Software\\" + get64BitPath() + "MellaDor\\SDPApp");
                 if (regkey == null) return false;
                 string path = (string)regkey.GetValue("CeePath", "");
 
@@ -160,7 +160,7 @@ namespace setup
         }//end isCeementInstalled
 
 
-        static internal string set64BitPath()
+        static internal string get64BitPath()
         {
             try
             {
@@ -175,7 +175,7 @@ namespace setup
             {
                 return "";
             }
-        }//end set64BitPath
+        }//end get64BitPath
 
         static internal bool is64BitSystem()
         {
@@ -195,7 +195,7 @@ namespace setup
         internal static void setUUID()
         {
             string uid = getUUID(); 
-            RegistryKey regkey = Registry.LocalMachine.CreateSubKey("Software\\" + set64BitPath() + "MellaDor\\System Properties");
+            RegistryKey regkey = Registry.LocalMachine.CreateSubKey("Software\\" + get64BitPath() + "MellaDor\\System Properties");
             regkey.SetValue("UUID", uid);
         }
 

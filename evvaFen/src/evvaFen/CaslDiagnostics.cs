@@ -43,7 +43,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
         byte[] byDiagsLaunchCommand = null;
         nDiagsLaunchCommand = 0;
 
-        eRetVal = CCaslUtil.ReadBIOS(enBIOSCommands.Read, enReadCmdType.GetSystemDianosticLaunchCommand, enSizeOut.eSIZE_4, out byDiagsLaunchCommand);
+        eRetVal = CCaslUtil.ReadBIOS(enBIOSCommands.Read, enReadCmdType.GetSystemDiagnosticLaunchCommand, enSizeOut.eSIZE_4, out byDiagsLaunchCommand);
         if (eRetVal == enReturnCode.e_OK)
         {
             nDiagsLaunchCommand = BitConverter.ToUInt32(byDiagsLaunchCommand, 0);
@@ -55,12 +55,12 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
     private enReturnCode GetBIOSUpdateStatusCommand(out uint nGetBIOSUpdateStatusCommand)
     {
         enReturnCode eRetVal = enReturnCode.e_OK;
-        byte[] GetBIOSUpdateStatusCommand = null;
+        byte[] byBIOSUpdateStatusCommand = null;
         nGetBIOSUpdateStatusCommand = 0;
 
-        eRetVal = CCaslUtil.ReadBIOS(enBIOSCommands.Read, enReadCmdType.GetBIOSUpdateStatusCommand, enSizeOut.eSIZE_4, out GetBIOSUpdateStatusCommand);
+        eRetVal = CCaslUtil.ReadBIOS(enBIOSCommands.Read, enReadCmdType.GetBIOSUpdateStatusCommand, enSizeOut.eSIZE_4, out byBIOSUpdateStatusCommand);
         if (eRetVal == enReturnCode.e_OK)
-            nGetBIOSUpdateStatusCommand = BitConverter.ToUInt32(GetBIOSUpdateStatusCommand, 0);
+            nGetBIOSUpdateStatusCommand = BitConverter.ToUInt32(byBIOSUpdateStatusCommand, 0);
 
         return eRetVal;
     }
@@ -131,13 +131,13 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
     private enReturnCode SetBIOSUpdateStatusCommand(uint nSetBIOSUpdateStatusCommand)
     {
         enReturnCode eRetVal = enReturnCode.e_OK;
-        byte[] nBIOSUpdateStatusCommand = null;
+        byte[] byBIOSUpdateStatusCommand = null;
 
         try
         {
-            nBIOSUpdateStatusCommand = BitConverter.GetBytes(nSetBIOSUpdateStatusCommand);
+            byBIOSUpdateStatusCommand = BitConverter.GetBytes(nSetBIOSUpdateStatusCommand);
             // Only 4-byte BIOS update status is supported
-            if (nBIOSUpdateStatusCommand.Length != 4)
+            if (byBIOSUpdateStatusCommand.Length != 4)
                 eRetVal = enReturnCode.e_INVALID_COMMAND;
         }
         catch
@@ -147,7 +147,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
 
         if (eRetVal == enReturnCode.e_OK)
         {
-            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.SetBIOSUpdateStatusCommand, 4, nBIOSUpdateStatusCommand);
+            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.SetBIOSUpdateStatusCommand, 4, byBIOSUpdateStatusCommand);
         }
 
         return eRetVal;

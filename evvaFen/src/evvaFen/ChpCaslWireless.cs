@@ -148,15 +148,15 @@ namespace evvaFen
                 bool bGPSIncluded = ( ( byDeviceInfo[ 2 ] & 0x02 ) == 0x02 );
                 // Byte 6 feeds the NumberOfPowerSources element, while the loop below walks byte 7
                 // records.
-                uint uiDeviceCount = byDeviceInfo[ 6 ];		// Bytes 0, 1 are for version update; unused at the momemnt
-                uint uiNumPowerSources = byDeviceInfo[ 7 ];
+                uint uiNumPowerSources = byDeviceInfo[ 6 ];		// Bytes 0, 1 are for version update; unused at the momemnt
+                uint uiDeviceCount = byDeviceInfo[ 7 ];
 
                 strDeviceInfo += "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
                 strDeviceInfo += "<GetWirelessDeviceInfoOutput xmlns=\"schemas-hp-com.casl\">";
                 strDeviceInfo += "<Output>";
                 strDeviceInfo += "<Data>";
                 strDeviceInfo += "<Capabilities>";
-                strDeviceInfo += "<NumberOfPowerSources>" + uiDeviceCount + "</NumberOfPowerSources>";
+                strDeviceInfo += "<NumberOfPowerSources>" + uiNumPowerSources + "</NumberOfPowerSources>";
                 strDeviceInfo += "<GlobalFeatures>";
                 strDeviceInfo += "<WWANAntenna>" + ( bWWANAntenna ? "true" : "false" ) + "</WWANAntenna>";
                 strDeviceInfo += "<GPSIncluded>" + ( bGPSIncluded ? "true" : "false" ) + "</GPSIncluded>";
@@ -164,27 +164,27 @@ namespace evvaFen
                 strDeviceInfo += "</Capabilities>";
                 strDeviceInfo += "<Devices>";
 
-                uint dwStructSiz = 16;
+                uint dwStructOffset = 16;
 
-                // Each pass reads one 16-byte record and then advances dwStructSiz by 16. A count
+                // Each pass reads one 16-byte record and then advances dwStructOffset by 16. A count
                 // of 0 produces an empty Devices element.
-                for( int i = 0; i < uiNumPowerSources; ++i )
+                for( int i = 0; i < uiDeviceCount; ++i )
                 {
-                    uint uiTechnologyType = byDeviceInfo[ dwStructSiz + 0 ];
-                    uint uiBusType = byDeviceInfo[ dwStructSiz + 1 ];
+                    uint uiTechnologyType = byDeviceInfo[ dwStructOffset + 0 ];
+                    uint uiBusType = byDeviceInfo[ dwStructOffset + 1 ];
                     // IDs are stored low byte first. For example, bytes 0x86 and 0x80 give 0x8086,
                     // which is written as "8086".
-                    uint uiVendorID = byDeviceInfo[ ( dwStructSiz + 2 ) ] + byDeviceInfo[ ( dwStructSiz + 3 ) ] * 0x100u;
-                    uint uiDeviceID = byDeviceInfo[ ( dwStructSiz + 4 ) ] + byDeviceInfo[ ( dwStructSiz + 5 ) ] * 0x100u;
-                    uint uiSubVendorID = byDeviceInfo[ ( dwStructSiz + 6 ) ] + byDeviceInfo[ ( dwStructSiz + 7 ) ] * 0x100u;
-                    uint uiSubSystemID = byDeviceInfo[ ( dwStructSiz + 8 ) ] + byDeviceInfo[ ( dwStructSiz + 9 ) ] * 0x100u;
-                    uint uiPowerSource = byDeviceInfo[ dwStructSiz + 10 ];
+                    uint uiVendorID = byDeviceInfo[ ( dwStructOffset + 2 ) ] + byDeviceInfo[ ( dwStructOffset + 3 ) ] * 0x100u;
+                    uint uiDeviceID = byDeviceInfo[ ( dwStructOffset + 4 ) ] + byDeviceInfo[ ( dwStructOffset + 5 ) ] * 0x100u;
+                    uint uiSubVendorID = byDeviceInfo[ ( dwStructOffset + 6 ) ] + byDeviceInfo[ ( dwStructOffset + 7 ) ] * 0x100u;
+                    uint uiSubSystemID = byDeviceInfo[ ( dwStructOffset + 8 ) ] + byDeviceInfo[ ( dwStructOffset + 9 ) ] * 0x100u;
+                    uint uiPowerSource = byDeviceInfo[ dwStructOffset + 10 ];
                     // Byte 11 of a record holds the state bits. Bit 0 is the current state; bits
                     // 1, 2 and 3 are the last requests made by WMI, F10 and the hardware button.
-                    bool bCurrentState = ( ( byDeviceInfo[ ( dwStructSiz + 11 ) ] & 0x01 ) == 0x01 );
-                    bool bWMIState = ( ( byDeviceInfo[ ( dwStructSiz + 11 ) ] & 0x02 ) == 0x02 );
-                    bool bF10State = ( ( byDeviceInfo[ ( dwStructSiz + 11 ) ] & 0x04 ) == 0x04 );
-                    bool bHardwareState = ( ( byDeviceInfo[ ( dwStructSiz + 11 ) ] & 0x08 ) == 0x08 );
+                    bool bCurrentState = ( ( byDeviceInfo[ ( dwStructOffset + 11 ) ] & 0x01 ) == 0x01 );
+                    bool bWMIState = ( ( byDeviceInfo[ ( dwStructOffset + 11 ) ] & 0x02 ) == 0x02 );
+                    bool bF10State = ( ( byDeviceInfo[ ( dwStructOffset + 11 ) ] & 0x04 ) == 0x04 );
+                    bool bHardwareState = ( ( byDeviceInfo[ ( dwStructOffset + 11 ) ] & 0x08 ) == 0x08 );
 
                     strDeviceInfo += "<Device>";
 
@@ -237,16 +237,16 @@ namespace evvaFen
                     {
                         case 0:
                             {
-                                bool bSwitchingSupported = ( ( byDeviceInfo[ ( dwStructSiz + 12 ) ] & 0x01 ) == 0x01 );
+                                bool bSwitchingSupported = ( ( byDeviceInfo[ ( dwStructOffset + 12 ) ] & 0x01 ) == 0x01 );
                                 strDeviceInfo += "<WLANFeatures><LANWANSwitching>" + ( bSwitchingSupported ? "true" : "false" ) + "</LANWANSwitching></WLANFeatures>";
                             }
                             break;
                         case 2:
                             {
-                                bool bSIMCardAccess = ( ( byDeviceInfo[ ( dwStructSiz + 12 ) ] & 0x01 ) == 0x01 );
+                                bool bSIMCardAccess = ( ( byDeviceInfo[ ( dwStructOffset + 12 ) ] & 0x01 ) == 0x01 );
                                 // Example: 0x0B gives SIM access true (bit 0) and setting (0x0B &
                                 // 0x0E) >> 1 = 5.
-                                uint iPreferrenceSetting = ( byDeviceInfo[ ( dwStructSiz + 12 ) ] & 0x0Eu ) >> 0x01;
+                                uint iPreferrenceSetting = ( byDeviceInfo[ ( dwStructOffset + 12 ) ] & 0x0Eu ) >> 0x01;
                                 strDeviceInfo += "<WWANFeatures><SIMCardAccess>" + ( bSIMCardAccess ? "true" : "false" )
                                     + "</SIMCardAccess><PreferredMobileOperatorSetting>" + iPreferrenceSetting
                                     + "</PreferredMobileOperatorSetting></WWANFeatures>";
@@ -256,7 +256,7 @@ namespace evvaFen
 
                     strDeviceInfo += "</Device>";
 
-                    dwStructSiz += 16;
+                    dwStructOffset += 16;
                 }
 
                 strDeviceInfo += "</Devices></Data></Output></GetWirelessDeviceInfoOutput>";
@@ -398,7 +398,7 @@ namespace evvaFen
 
                 // Jump ahead 16 bytes
                 uint nStructInd = 0;
-                uint nSizOffset = 16;
+                uint nStructOffset = 16;
 
                 // This searches the whole document, so every Device element anywhere is packed in
                 // document order.
@@ -593,59 +593,59 @@ namespace evvaFen
                         }
                     }
 
-                    byDeviceInfo[ nSizOffset + 0 ] = ( byte ) uiTechnologyType;
-                    byDeviceInfo[ nSizOffset + 1 ] = ( byte ) uiBusType;
+                    byDeviceInfo[ nStructOffset + 0 ] = ( byte ) uiTechnologyType;
+                    byDeviceInfo[ nStructOffset + 1 ] = ( byte ) uiBusType;
                     // Splits the ID low byte first. For example, 0x8086 gives 0x86 and then 0x80.
                     // Bits above 16 are dropped.
-                    byDeviceInfo[ nSizOffset + 2 ] = ( byte ) ( ( uiVendorID % 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 3 ] = ( byte ) ( ( uiVendorID / 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 4 ] = ( byte ) ( ( uiDeviceID % 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 5 ] = ( byte ) ( ( uiDeviceID / 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 6 ] = ( byte ) ( ( uiSubVendorID % 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 7 ] = ( byte ) ( ( uiSubVendorID / 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 8 ] = ( byte ) ( ( uiSubSystemID % 0x100 ) );
-                    byDeviceInfo[ nSizOffset + 9 ] = ( byte ) ( ( uiSubSystemID / 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 2 ] = ( byte ) ( ( uiVendorID % 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 3 ] = ( byte ) ( ( uiVendorID / 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 4 ] = ( byte ) ( ( uiDeviceID % 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 5 ] = ( byte ) ( ( uiDeviceID / 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 6 ] = ( byte ) ( ( uiSubVendorID % 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 7 ] = ( byte ) ( ( uiSubVendorID / 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 8 ] = ( byte ) ( ( uiSubSystemID % 0x100 ) );
+                    byDeviceInfo[ nStructOffset + 9 ] = ( byte ) ( ( uiSubSystemID / 0x100 ) );
                     // A power source above 255 keeps only its low byte.
-                    byDeviceInfo[ nSizOffset + 10 ] = ( byte ) ( uiPowerSource );
+                    byDeviceInfo[ nStructOffset + 10 ] = ( byte ) ( uiPowerSource );
 
-                    byDeviceInfo[ nSizOffset + 11 ] = ( byte ) 0;
+                    byDeviceInfo[ nStructOffset + 11 ] = ( byte ) 0;
                     if( bCurrentState == true )
                     {
-                        byDeviceInfo[ nSizOffset + 11 ] |= 0x01;
+                        byDeviceInfo[ nStructOffset + 11 ] |= 0x01;
                     }
                     if( bWMIState == true )
                     {
-                        byDeviceInfo[ nSizOffset + 11 ] |= 0x02;
+                        byDeviceInfo[ nStructOffset + 11 ] |= 0x02;
                     }
                     if( bF10State == true )
                     {
-                        byDeviceInfo[ nSizOffset + 11 ] |= 0x04;
+                        byDeviceInfo[ nStructOffset + 11 ] |= 0x04;
                     }
                     if( bHardwareState == true )
                     {
-                        byDeviceInfo[ nSizOffset + 11 ] |= 0x08;
+                        byDeviceInfo[ nStructOffset + 11 ] |= 0x08;
                     }
 
-                    byDeviceInfo[ nSizOffset + 12 ] = ( byte ) 0;
+                    byDeviceInfo[ nStructOffset + 12 ] = ( byte ) 0;
                     if( bSwitchingSupported == true )
                     {
-                        byDeviceInfo[ nSizOffset + 12 ] |= 0x01;
+                        byDeviceInfo[ nStructOffset + 12 ] |= 0x01;
                     }
                     if( bSIMCardAccess == true )
                     {
-                        byDeviceInfo[ nSizOffset + 12 ] |= 0x01;
+                        byDeviceInfo[ nStructOffset + 12 ] |= 0x01;
                     }
 
                     // The mask 0xF1 clears bits 1 to 3 before the setting goes in, and bit 0 is
                     // kept. Only the low 3 bits of the setting are used; for example, setting 5
                     // gives 0x0A.
-                    byDeviceInfo[ nSizOffset + 12 ] = ( byte ) ( ( byDeviceInfo[ nSizOffset + 12 ] & 0xF1 )
+                    byDeviceInfo[ nStructOffset + 12 ] = ( byte ) ( ( byDeviceInfo[ nStructOffset + 12 ] & 0xF1 )
                                                                 | ( ( uiMobileOperSetting & 7 ) << 1 ) );
 
                     nStructInd++;
 
                     // Jump Ahead
-                    nSizOffset += 16;
+                    nStructOffset += 16;
                 }
 
                 // Byte 7 becomes the record count that DeviceInfoConvertArrayToXml2009 loops over.
@@ -1179,32 +1179,32 @@ namespace evvaFen
 				uint uiPowerSource = byDeviceState[ 2 ];
 				bool bNewState = ( ( byDeviceState[ 3 ] & 0x1 ) == 0x1 );
 				// Byte 7 here is the record count written by DeviceInfoConvertXmlToArray2009.
-				uint uiNumPowerSources = byDeviceInfo[ 7 ];
+				uint uiDeviceCount = byDeviceInfo[ 7 ];
 
-				uint dwStructSiz = 16;
+				uint dwStructOffset = 16;
 
-				for( int i = 0; i < uiNumPowerSources; ++i )
+				for( int i = 0; i < uiDeviceCount; ++i )
 				{
 					// 0xFE and 0xFF both apply to every record; any other value changes only
 					// records with a matching power source byte. A value that matches nothing
 					// still saves the file unchanged.
 					if( uiPowerSource == 0xFE ||
 						uiPowerSource == 0xFF ||// All
-						uiPowerSource == byDeviceInfo[ dwStructSiz + 10 ] )
+						uiPowerSource == byDeviceInfo[ dwStructOffset + 10 ] )
 					{
 						if( bNewState == true )
 						{
-							byDeviceInfo[ dwStructSiz + 11 ] |= 0x01;
+							byDeviceInfo[ dwStructOffset + 11 ] |= 0x01;
 						}
 						else
 						{
 							// Only the current-state bit is cleared; the last-requested bits stay
 							// as they were.
-							byDeviceInfo[ dwStructSiz + 11 ] &= 0xFE;
+							byDeviceInfo[ dwStructOffset + 11 ] &= 0xFE;
 						}
 					}
 
-					dwStructSiz += 16;
+					dwStructOffset += 16;
 				}
 
 				rRet = DeviceInfoConvertArrayToXml2009( byDeviceInfo, out xDeviceInfo );

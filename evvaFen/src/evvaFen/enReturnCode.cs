@@ -39,7 +39,7 @@ namespace evvaFen
         WarrantyStartDate = 16,
         GetDebugTabConfiguration = 24,
         GetWirelessDeviceInfo = 27,
-        GetSystemDianosticLaunchCommand = 29,
+        GetSystemDiagnosticLaunchCommand = 29,
         GetBIOSUpdateStatusCommand = 30,
         BatteryChargeControl = 31,
         GetCurrentPanelBrightness = 33,
