@@ -271,11 +271,8 @@ namespace BatteryTest
 
         string GetSystemID()
         {
-            /* STEP1 */
             System.Management.ManagementObjectSearcher mos = new System.Management.ManagementObjectSearcher("Select * from Win32_BaseBoard");
-            /* STEP2 */
             ManagementObjectCollection moc = mos.Get();
-            /* STEP3 */
             PropertyDataCollection properties;
             foreach (ManagementObject mo in moc)
             {
@@ -410,11 +407,8 @@ namespace BatteryTest
 
         uint GetSupportedBatteryCount()
         {
-            /* STEP1 */
             ManagementObjectSearcher mos = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
-            /* STEP2 */
             ManagementObjectCollection moc = mos.Get();
-            /* STEP3 */
             uint BatteryCount = 0;
             PropertyDataCollection properties;
             foreach (ManagementObject mo in moc)
@@ -1142,7 +1136,7 @@ namespace BatteryTest
 
                             BatteryData[i].TestResult = BatteryFunctionalTest(BatteryInfo[i],
                                                                                 ACPowerOn, 
-                                                                                (ushort)BatteryData[i].ChargeCapacity,
+                                                                                BatteryData[i].ChargeCapacity,
                                                                                 BatteryData[i].ChargeTest,
                                                                                 BatteryData[i].MultiBatteryCharge,
                                                                                 BatteryData[i].ChargeTempOk,

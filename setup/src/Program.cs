@@ -206,8 +206,7 @@ namespace setup
                 ManagementScope scope = new ManagementScope(@"\\localhost\root\" + nSpace);
                 ObjectQuery oq = new ObjectQuery(query);
                 ManagementObjectSearcher mos = new ManagementObjectSearcher(scope, oq);
-                ManagementObjectCollection moc = mos.Get();
-                return moc;
+                return mos.Get();
             }
             catch
             {

@@ -24,11 +24,6 @@ namespace cshpCaslClient
             iRetCode = 0;
             object vIn = null, vOut = null;
 
-            int iCmdCpy = iCmd;
-            int iCmdTypeCpy = iCmdType;
-            int iSizeInCpy = iSizeIn;
-            int iSizeOutCpy = iSizeOut;
-
             byte[] abyDataInCpy = null;
             byte[] abyDataOutCpy = null;
 
@@ -101,12 +96,8 @@ namespace cshpCaslClient
                         // The wait also follows the last failed attempt, so three failures take at
                         // least 1.5 seconds.
                         Thread.Sleep(500);
-                        iCmd = iCmdCpy;
-                        iCmdType = iCmdTypeCpy;
-                        iSizeIn = iSizeInCpy;
-                        iSizeOut = iSizeOutCpy;
                         //if most recent attempt failed, still keep a default error code
-                        iRetCode = 0x251;
+                        iRetCode = (uint)evvaFen.enReturnCode.e_MISSING_COMPONENT;
 
                         abyDataOutBuf = null;
                         abyDataIn = null;

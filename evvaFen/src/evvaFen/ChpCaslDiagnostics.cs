@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using evvaFen.Properties;
-using ChpCASL=evvaFen.ChpCASL;
 
 namespace evvaFen
 {
@@ -122,7 +121,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
 
         if (eRetVal == enReturnCode.e_OK)
         {
-            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.SetSystemDiagnosticLaunchCommand, 4, byDiagsLaunchCommand);
+            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.SetSystemDiagnosticLaunchCommand, (UInt32)enSizeIn.eSIZE_4, byDiagsLaunchCommand);
         }
 
         return eRetVal;
@@ -147,7 +146,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
 
         if (eRetVal == enReturnCode.e_OK)
         {
-            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.SetBIOSUpdateStatusCommand, 4, byBIOSUpdateStatusCommand);
+            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.SetBIOSUpdateStatusCommand, (UInt32)enSizeIn.eSIZE_4, byBIOSUpdateStatusCommand);
         }
 
         return eRetVal;
@@ -162,7 +161,7 @@ public class ChpCaslDiagnostics : IhpCaslDiagnostics
 
         if (eRetVal == enReturnCode.e_OK)
         {
-            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.BatteryChargeControl, 4, bySetBatteryChargeControl);
+            eRetVal = CCaslUtil.WriteBIOS(enBIOSCommands.Write, enWriteCmdType.BatteryChargeControl, (UInt32)enSizeIn.eSIZE_4, bySetBatteryChargeControl);
         }
 
         return eRetVal;

@@ -2,9 +2,7 @@ using System;
 using System.Text;
 using System.Xml;
 using System.IO;
-using evvaFen;
 using evvaFen.Properties;
-using Constants = evvaFen.Constants.CASLConstants;
 using System.Reflection;
 
 
@@ -358,8 +356,8 @@ namespace evvaFen
 
                 // The maximum AC value is 12 bits: byte 4 is the low byte and only the low nibble
                 // of byte 5 is used, e.g. 0xFF, 0x3A gives 255 + 10*256 = 2815.
-                UInt32 nMaximumValue = (UInt32)((Byte)byPMCCapabilities[4]
-                    + (((Byte)byPMCCapabilities[5] & 0x0F) * 256));
+                UInt32 nMaximumValue = (UInt32)(byPMCCapabilities[4]
+                    + ((byPMCCapabilities[5] & 0x0F) * 256));
 
                 xdocPMCCapabilities.LoadXml(Resources.GetPMCCapabilitiesOutput);
 
@@ -666,7 +664,7 @@ namespace evvaFen
 
                 CXmlEdit xdocPMCConfigEdit = new CXmlEdit(xdocPMCConfiguration);
 
-                uint nSampleRate = (uint)xdocPMCConfigEdit.GetUInt32("/SetPMCConfigurationInput/Input/Data/Configuration/SampleRate");
+                uint nSampleRate = xdocPMCConfigEdit.GetUInt32("/SetPMCConfigurationInput/Input/Data/Configuration/SampleRate");
                 // Rates are limited to two bits (0..3); higher bits from the XML are dropped here.
                 byPMCConfiguration[4] |= (Byte)(nSampleRate & 0x03);
 

@@ -237,7 +237,7 @@ namespace evvaFen
             }
             if (eReturnCode == enReturnCode.e_OK)
             {
-                nTableEntries = (int)byPanelBrightnessTables[nTableIndex+1];
+                nTableEntries = byPanelBrightnessTables[nTableIndex+1];
                 // Keeps the table inside the 128-byte buffer. With index 2 and 10 entries the
                 // check is 2 + 1 + 20 = 23, within 127.
                 if (nTableIndex + 1 + (nTableEntries * 2) > (int)enSizeIn.eSIZE_128 - 1)
@@ -332,7 +332,7 @@ namespace evvaFen
             {
                 int nTableIndex;
                 int nCurrentTable = 0;
-                int nNumberOfPanelBrightnessTables = (int)byPanelBrightnessTables[0];
+                int nNumberOfPanelBrightnessTables = byPanelBrightnessTables[0];
                 string sTable = null;
                 sTables = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><GetPanelBrightnessPowerTablesOutput xmlns=\"bellavio.casl\"><Output><Data>");
                 for (nTableIndex = 2; nCurrentTable < nNumberOfPanelBrightnessTables; nCurrentTable++)
@@ -345,7 +345,7 @@ namespace evvaFen
                     sTables.Append(sTable);
                     // Moves past the header and entries, e.g. from index 2 with 3 entries to 2 +
                     // 3*2 + 2 = 10.
-                    nTableIndex = nTableIndex + (int)byPanelBrightnessTables[nTableIndex + 1] * 2 + 2;
+                    nTableIndex = nTableIndex + byPanelBrightnessTables[nTableIndex + 1] * 2 + 2;
                 }
                 sTables.Append("</Data></Output></GetPanelBrightnessPowerTablesOutput>");
             }

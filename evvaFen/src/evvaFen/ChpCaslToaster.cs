@@ -211,7 +211,7 @@ namespace evvaFen
 					{
 						HPQTOASTERLib.IMultipleIconToaster myMultiIcon = (HPQTOASTERLib.IMultipleIconToaster)MultiIcon;
 						myMultiIcon.HPQDisplayMultipleIconToasterWindow(
-						(int)3000,
+						3000,
 						LeftIconPath,
 						 null,
 						 MiddleIconPath,

@@ -608,7 +608,7 @@ namespace evvaFen
                     // A power source above 255 keeps only its low byte.
                     byDeviceInfo[ nStructOffset + 10 ] = ( byte ) ( uiPowerSource );
 
-                    byDeviceInfo[ nStructOffset + 11 ] = ( byte ) 0;
+                    byDeviceInfo[ nStructOffset + 11 ] = 0;
                     if( bCurrentState == true )
                     {
                         byDeviceInfo[ nStructOffset + 11 ] |= 0x01;
@@ -626,7 +626,7 @@ namespace evvaFen
                         byDeviceInfo[ nStructOffset + 11 ] |= 0x08;
                     }
 
-                    byDeviceInfo[ nStructOffset + 12 ] = ( byte ) 0;
+                    byDeviceInfo[ nStructOffset + 12 ] = 0;
                     if( bSwitchingSupported == true )
                     {
                         byDeviceInfo[ nStructOffset + 12 ] |= 0x01;
@@ -1312,7 +1312,7 @@ namespace evvaFen
 
             enReturnCode enRet = enReturnCode.e_OK;
             // Starts zeroed, so only the selected radio's bits are set.
-            byte[] byDeviceState = new byte[ 4 ];
+            byte[] byDeviceState = new byte[ ( int ) enSizeIn.eSIZE_4 ];
 
             if( xdocSetDeviceState == null )
             {
@@ -1388,7 +1388,7 @@ namespace evvaFen
             // Save
             if( enRet == enReturnCode.e_OK )
             {
-                enRet = CCaslUtil.WriteBIOS( enBIOSCommands.Write, enWriteCmdType.SetWirelessState, 4, byDeviceState );
+                enRet = CCaslUtil.WriteBIOS( enBIOSCommands.Write, enWriteCmdType.SetWirelessState, ( UInt32 ) enSizeIn.eSIZE_4, byDeviceState );
             }
 
             #endregion "Call method to set Device State"
