@@ -192,16 +192,16 @@ namespace evvaFen
                     // writes no BusType element. The record is still emitted.
                     switch( uiTechnologyType )
                     {
-                        case 0:
+                        case ( uint ) enWirelessDeviceType.WLAN:
                             strDeviceInfo += "<TechnologyType>WLAN</TechnologyType>";
                             break;
-                        case 1:
+                        case ( uint ) enWirelessDeviceType.Bluetooth:
                             strDeviceInfo += "<TechnologyType>Bluetooth</TechnologyType>";
                             break;
-                        case 2:
+                        case ( uint ) enWirelessDeviceType.WWAN:
                             strDeviceInfo += "<TechnologyType>WWAN</TechnologyType>";
                             break;
-                        case 3:
+                        case ( uint ) enWirelessDeviceType.GPS:
                             strDeviceInfo += "<TechnologyType>GPS</TechnologyType>";
                             break;
                     }
@@ -235,13 +235,13 @@ namespace evvaFen
                     // WWAN, bit 0 means SIM access and bits 1 to 3 hold the operator setting.
                     switch( uiTechnologyType )
                     {
-                        case 0:
+                        case ( uint ) enWirelessDeviceType.WLAN:
                             {
                                 bool bSwitchingSupported = ( ( byDeviceInfo[ ( dwStructOffset + 12 ) ] & 0x01 ) == 0x01 );
                                 strDeviceInfo += "<WLANFeatures><LANWANSwitching>" + ( bSwitchingSupported ? "true" : "false" ) + "</LANWANSwitching></WLANFeatures>";
                             }
                             break;
-                        case 2:
+                        case ( uint ) enWirelessDeviceType.WWAN:
                             {
                                 bool bSIMCardAccess = ( ( byDeviceInfo[ ( dwStructOffset + 12 ) ] & 0x01 ) == 0x01 );
                                 // Example: 0x0B gives SIM access true (bit 0) and setting (0x0B &
@@ -431,16 +431,16 @@ namespace evvaFen
                                 switch( xNode.InnerText )
                                 {
                                     case "WLAN":
-                                        uiTechnologyType = 0;
+                                        uiTechnologyType = ( uint ) enWirelessDeviceType.WLAN;
                                         break;
                                     case "Bluetooth":
-                                        uiTechnologyType = 1;
+                                        uiTechnologyType = ( uint ) enWirelessDeviceType.Bluetooth;
                                         break;
                                     case "WWAN":
-                                        uiTechnologyType = 2;
+                                        uiTechnologyType = ( uint ) enWirelessDeviceType.WWAN;
                                         break;
                                     case "GPS":
-                                        uiTechnologyType = 3;
+                                        uiTechnologyType = ( uint ) enWirelessDeviceType.GPS;
                                         break;
                                 }
                                 break;
@@ -543,7 +543,7 @@ namespace evvaFen
                                 // Features count only if TechnologyType came earlier in the same
                                 // Device. A WLANFeatures element placed before TechnologyType is
                                 // ignored.
-                                if( uiTechnologyType == 0 )
+                                if( uiTechnologyType == ( uint ) enWirelessDeviceType.WLAN )
                                 {
                                     foreach( XmlNode xFeature in xNode.ChildNodes )
                                     {
@@ -560,7 +560,7 @@ namespace evvaFen
                                 }
                                 break;
                             case "WWANFeatures":
-                                if( uiTechnologyType == 2 )
+                                if( uiTechnologyType == ( uint ) enWirelessDeviceType.WWAN )
                                 {
                                     foreach( XmlNode xFeature in xNode.ChildNodes )
                                     {
