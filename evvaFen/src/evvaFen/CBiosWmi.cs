@@ -80,8 +80,8 @@ namespace evvaFen
             {
                 ManagementScope scope = new ManagementScope(@"\\.\root\WMI");
                 ObjectQuery query = new ObjectQuery("SELECT * FROM hpqBIntM");
-                ManagementObjectSearcher query2 = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection hpqBintMInstances = query2.Get();
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                ManagementObjectCollection hpqBintMInstances = searcher.Get();
                 // Only for supported commercial notebooks will there be atleast 1 instance
                 if (hpqBintMInstances.Count > 0)
                 {
